@@ -4,6 +4,7 @@ using TapPresenza.Services;
 using Telerik.Maui.Controls.Compatibility;
 
 #if ANDROID
+using Microsoft.Extensions.Logging;
 using Microsoft.Maui.Handlers;
 #endif
 
@@ -62,6 +63,10 @@ namespace TapPresenza
             builder.Services.AddTransient<TapPresenza.Pages.LoadingPage.LoadingPage>();
             builder.Services.AddTransient<TapPresenza.Pages.PresenzaPage.PresenzaPage>();
             builder.Services.AddTransient<TapPresenza.Pages.CkPage.CkPage>();
+
+#if ANDROID
+            builder.Logging.AddProvider(new TapPresenza.Platforms.Android.AndroidLoggerProvider());
+#endif
 
             return builder.Build();
         }

@@ -519,7 +519,7 @@ public partial class PresenzaPage : ContentPage
         }
     }
 
-    private static string GetDisplayError(Exception ex)
+    internal static string GetDisplayError(Exception ex)
     {
         var message = ex.Message;
         // Only messages starting with "API error" are trimmed; all others are shown unchanged.
