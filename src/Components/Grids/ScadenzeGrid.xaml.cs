@@ -51,7 +51,7 @@ public partial class ScadenzeGrid : ContentView
             return;
 
         _selectedItem = item;
-        lblSelected.Text = $"{item.RagioneSociale1} - {item.CausaleScadenzaPrevisionale}";
+        BindableLayout.SetItemsSource(selectedRow, new[] { item });
         var stillDue = Math.Max(item.ImportoScadenzaPrevisionale - item.ImportoPagatoPrevisionale, 0);
         entryImporto.Text = stillDue.ToString("N2", ItalianCulture);
         ShowMessage(string.Empty);
