@@ -30,7 +30,7 @@ public sealed class UiThread : IDispatcher, IDispatcherProvider
                 }
                 finally
                 {
-                    _executing = _queue.Count > 0;
+                    _executing = false;
                 }
             }
         }) { IsBackground = true, Name = "UI" };
