@@ -79,7 +79,6 @@ public sealed class Phone : IDisposable
             window.Created();
             window.Activated();
             _window = (Window)window;
-            return 0;
         }).Wait();
         WaitUntilIdle();
     }
@@ -100,11 +99,7 @@ public sealed class Phone : IDisposable
         var parts = command.Trim().Split(' ', 2);
         try
         {
-            _ui.InvokeAsync(() =>
-            {
-                Run(parts[0].ToLowerInvariant(), parts.Length > 1 ? parts[1].Trim() : string.Empty);
-                return 0;
-            }).Wait();
+            _ui.InvokeAsync(() => Run(parts[0].ToLowerInvariant(), parts.Length > 1 ? parts[1].Trim() : string.Empty)).Wait();
         }
         catch (AggregateException ex) when (ex.InnerException is ArgumentException or FormatException)
         {

@@ -70,14 +70,15 @@ public sealed class UiThread : IDispatcher, IDispatcherProvider
 
     public IDispatcher? GetForCurrentThread() => IsDispatchRequired ? null : this;
 
-    public Task<T> InvokeAsync<T>(Func<T> func)
+    public Task InvokeAsync(Action action)
     {
-        var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         Dispatch(() =>
         {
             try
             {
-                done.SetResult(func());
+                action();
+                done.SetResult();
             }
             catch (Exception ex)
             {
@@ -100,7 +101,7 @@ public sealed class UiThread : IDispatcher, IDispatcherProvider
         public override void Send(SendOrPostCallback d, object? state)
         {
             if (_ui.IsDispatchRequired)
-                _ui.InvokeAsync(() => { d(state); return 0; }).Wait();
+                _ui.InvokeAsync(() => d(state)).Wait();
             else
                 d(state);
         }
