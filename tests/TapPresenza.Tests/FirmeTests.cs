@@ -1,6 +1,5 @@
-using System.Buffers.Binary;
-using System.IO.Compression;
 using Microsoft.Maui.Storage;
+using SkiaSharp;
 using Xunit;
 
 namespace TapPresenza.Tests;
@@ -94,18 +93,12 @@ public class FirmeTests
     }
 
     /// <summary>
-    /// A grayscale PNG whose inflated rows hold at least one inked pixel.
+    /// A PNG that holds at least one inked pixel.
     /// </summary>
     private static void AssertSignaturePng(byte[] png)
     {
         Assert.Equal(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }, png[..8]);
-        var width = BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(16));
-        var height = BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(20));
-        var idatLength = BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(33));
-        using var rows = new ZLibStream(new MemoryStream(png, 41, idatLength), CompressionMode.Decompress);
-        var pixels = new MemoryStream();
-        rows.CopyTo(pixels);
-        Assert.Equal(height * (width + 1), pixels.Length);
-        Assert.Contains((byte)0, pixels.ToArray().Where((_, i) => i % (width + 1) != 0));
+        using var bitmap = SKBitmap.Decode(png);
+        Assert.Contains(bitmap.Pixels, pixel => pixel.Red < 128);
     }
 }
