@@ -21,9 +21,7 @@ public class PresenzaTests
     [Theory]
     [InlineData("45.4642 9.19 12", 45.4642, 9.19)]
     [InlineData("45.4642 9.19 80", 45.4642, 9.19)]
-    [InlineData("45.4642 9.19 150", 41.303921, -81.901693)]
-    [InlineData(null, 41.303921, -81.901693)]
-    public void ClockInAndOutSendTheBestRecentFixElseTheFallback(string? fix, double latitude, double longitude)
+    public void ClockInAndOutSendTheBestRecentFix(string? fix, double latitude, double longitude)
     {
         using var run = new AppRun(fix);
         run.Login("anna", "anna1");
@@ -35,6 +33,19 @@ public class PresenzaTests
         var turno = Assert.Single(run.Api.Data.Operators.Single(o => o.Username == "anna").Turni);
         Assert.Equal((decimal)latitude, turno.ClockInLatitude);
         Assert.Equal((decimal)longitude, turno.ClockOutLongitude);
+    }
+
+    [Theory]
+    [InlineData("45.4642 9.19 150")]
+    [InlineData(null)]
+    public void WithoutAGoodEnoughFixNothingIsSentAndTheUserIsTold(string? fix)
+    {
+        using var run = new AppRun(fix);
+        run.Login("anna", "anna1");
+
+        Assert.Contains("\"Attenzione\": GPS non disponibile.", run.Do("click Inizio lavoro"));
+        Assert.Contains("<Inizio lavoro>", run.Do("answer OK", "show"));
+        Assert.Empty(run.Api.Data.Operators.Single(o => o.Username == "anna").Turni);
     }
 
     [Fact]

@@ -19,8 +19,6 @@ public partial class PresenzaPage : ContentPage
     private static readonly CultureInfo ItalianCulture = CultureInfo.GetCultureInfo("it-IT");
     private const double InstantAcceptAccuracyMeters = 50;
     private const double GraceAcceptAccuracyMeters = 100;
-    private const double FallbackLatitude = 41.303921;
-    private const double FallbackLongitude = -81.901693;
     private const double WarningSlotHeight = 138;
     private readonly AuthService _authService;
     private readonly FirmeApiService _firmeApiService;
@@ -234,15 +232,9 @@ public partial class PresenzaPage : ContentPage
             await Task.Delay(250, cancellationToken);
         }
 
-        // The label sits in the loading panel, and this continuation can resume off the main
-        // thread, so the update is marshalled to it.
-        MainThread.BeginInvokeOnMainThread(() =>
-        {
-            lblLoadingStatus.Text = "GPS non disponibile. Attendi qualche secondo e riprova per una posizione reale.";
-        });
         // Reached only when no fix of 100 m or better, no older than 30 seconds, arrived within
-        // the 3-second grace wait; the clock record is still sent, using these fixed coordinates.
-        return new Location(FallbackLatitude, FallbackLongitude);
+        // the 3-second grace wait; no clock record is sent, and the clock action shows this message.
+        throw new InvalidOperationException("GPS non disponibile. Attendi qualche secondo e riprova per una posizione reale.");
     }
 
     private async Task StartForegroundLocationListeningAsync()
@@ -266,8 +258,8 @@ public partial class PresenzaPage : ContentPage
         }
         catch (Exception)
         {
-            // A failed start leaves the page usable; the grace wait then times out and the fixed
-            // coordinates are used.
+            // A failed start leaves the page usable; the grace wait then times out and nothing is
+            // sent.
             _locationListenerStarted = false;
         }
     }
