@@ -257,6 +257,10 @@ public class AuthService
 
                 _logger.LogInformation("[Auth] Logout API call succeeded");
             }
+            catch (UnauthorizedAccessException ex)
+            {
+                _logger.LogWarning("[Auth] Logout rejected (401), clearing local state anyway: {Error}", ex.Message);
+            }
             catch (HttpRequestException ex)
             {
                 _logger.LogWarning("[Auth] Logout API unreachable, clearing local state anyway: {Error}", ex.Message);

@@ -59,10 +59,7 @@ public static class ApiServerApp
             store.Refresh(request.RefreshToken) is { } session ? Results.Ok(session) : Results.Unauthorized());
 
         app.MapPost("/api/Auth/logout", (RefreshRequest request) =>
-        {
-            store.Logout(request.RefreshToken);
-            return Results.Ok(new { });
-        });
+            store.Logout(request.RefreshToken) ? Results.Ok(new { }) : Results.Unauthorized());
 
         app.MapGet("/api/VersioneAppPresenza/latest", () =>
         {

@@ -45,12 +45,11 @@ public sealed class ApiStore
         }
     }
 
-    public void Logout(string? refreshToken)
+    public bool Logout(string? refreshToken)
     {
         lock (_lock)
         {
-            if (refreshToken is not null)
-                _refreshTokens.Remove(refreshToken);
+            return refreshToken is not null && _refreshTokens.Remove(refreshToken);
         }
     }
 

@@ -62,4 +62,18 @@ public class LoginTests
         Assert.Null(run.Auth.GetStoredUserProfileAsync().Result);
         Assert.Null(run.Api.Refresh(refreshToken));
     }
+
+    [Fact]
+    public void LogoutClearsTheSessionEvenWhenTheServerRejectsTheRefreshToken()
+    {
+        using var run = new AppRun();
+        run.Login("anna", "anna1");
+        SecureStorage.Default.SetAsync("auth_refresh_token", "revocato").Wait();
+
+        run.Do("click Logout", "answer Esci");
+
+        Assert.Contains("== Accesso ==", run.Screen());
+        Assert.Null(run.Auth.GetStoredTokenAsync().Result);
+        Assert.Null(run.Auth.GetStoredUserProfileAsync().Result);
+    }
 }
