@@ -18,7 +18,7 @@ public class AuthService
     private const string KeyUserFlagFk = "auth_user_flag_fk";
     private const string KeyApiBaseEndpoint = "auth_api_base_endpoint";
 
-    private const string DefaultApiBaseEndpoint = "http://203.0.113.10/ApiTest/";
+    private const string DefaultApiBaseEndpoint = "https://203.0.113.10/ApiTest/";
 
     private const string LoginPath = "api/Auth/login";
     private const string RefreshPath = "api/Auth/refresh";
