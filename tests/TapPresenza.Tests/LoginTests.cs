@@ -1,4 +1,5 @@
 using Microsoft.Maui.Storage;
+using TapPresenza.Services;
 using Xunit;
 
 namespace TapPresenza.Tests;
@@ -40,6 +41,15 @@ public class LoginTests
         Assert.Contains("\"Sessione scaduta\": Sessione scaduta. Effettua nuovamente l'accesso.",
             run.Do("answer OK", "click Inizio lavoro"));
         Assert.Single(run.Api.Data.Operators[0].Turni, t => t.ClockIn.Date == DateTime.Today);
+    }
+
+    [Fact]
+    public void WithTheDefaultEndpointCredentialsGoOverHttps()
+    {
+        using var run = new AppRun();
+        Environment.SetEnvironmentVariable("TAPPRESENZA_API_BASE_ENDPOINT", null);
+
+        Assert.Equal(Uri.UriSchemeHttps, new Uri(AuthService.ApiBaseEndpoint).Scheme);
     }
 
     [Theory]
