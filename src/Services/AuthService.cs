@@ -302,8 +302,7 @@ public class AuthService
 
     private static Uri BuildEndpoint(string relativePath)
     {
-        var b = new Uri(ApiBaseEndpoint);
-        return new Uri(b, relativePath);
+        return new Uri(new Uri(ApiBaseEndpoint), relativePath);
     }
 
     private static string NormalizeBaseEndpoint(string raw)
