@@ -1,8 +1,5 @@
-#pragma warning disable CS0108, CS0114
-
 namespace TapPresenza.Pages.LoginPage;
 
-using TapPresenza;
 using TapPresenza.Services;
 using TapPresenza.Pages.PresenzaPage;
 
@@ -54,7 +51,7 @@ public partial class LoginPage : ContentPage
 
         try
         {
-            TapPresenza.Models.UserProfile profile = (await _authService.LoginAsync(login, password)).Item2;
+            var profile = (await _authService.LoginAsync(login, password)).Profile;
             var presenzaPage = new PresenzaPage(_authService, _firmeApiService, _tapPresenzeApiService, profile);
             // Inserting the attendance page below this one and then popping it replaces login in
             // the stack, so back navigation cannot return to it.
