@@ -13,8 +13,8 @@ public sealed class AndroidLoggerProvider : ILoggerProvider
 
     public ILogger CreateLogger(string categoryName)
     {
-        var short_ = categoryName.LastIndexOf('.') is var i and >= 0 ? categoryName[(i + 1)..] : categoryName;
-        return new AndroidLogger(_tag, short_);
+        var shortName = categoryName.LastIndexOf('.') is var i and >= 0 ? categoryName[(i + 1)..] : categoryName;
+        return new AndroidLogger(_tag, shortName);
     }
 
     public void Dispose() { }
@@ -41,17 +41,17 @@ internal sealed class AndroidLogger : ILogger
         if (!IsEnabled(logLevel)) return;
 
         var message = $"[{_category}] {formatter(state, exception)}";
-        var jex = exception is not null ? Java.Lang.Throwable.FromException(exception) : null;
+        var javaException = exception is not null ? Java.Lang.Throwable.FromException(exception) : null;
 
-        if (jex is not null)
+        if (javaException is not null)
             switch (logLevel)
             {
-                case LogLevel.Trace:       global::Android.Util.Log.Verbose(_tag, jex, message); break;
-                case LogLevel.Debug:       global::Android.Util.Log.Debug(_tag, jex, message);   break;
-                case LogLevel.Information: global::Android.Util.Log.Info(_tag, jex, message);    break;
-                case LogLevel.Warning:     global::Android.Util.Log.Warn(_tag, jex, message);    break;
-                case LogLevel.Error:       global::Android.Util.Log.Error(_tag, jex, message);   break;
-                case LogLevel.Critical:    global::Android.Util.Log.Wtf(_tag, jex, message);     break;
+                case LogLevel.Trace:       global::Android.Util.Log.Verbose(_tag, javaException, message); break;
+                case LogLevel.Debug:       global::Android.Util.Log.Debug(_tag, javaException, message);   break;
+                case LogLevel.Information: global::Android.Util.Log.Info(_tag, javaException, message);    break;
+                case LogLevel.Warning:     global::Android.Util.Log.Warn(_tag, javaException, message);    break;
+                case LogLevel.Error:       global::Android.Util.Log.Error(_tag, javaException, message);   break;
+                case LogLevel.Critical:    global::Android.Util.Log.Wtf(_tag, javaException, message);     break;
             }
         else
             switch (logLevel)
