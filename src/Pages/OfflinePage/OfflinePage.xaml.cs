@@ -1,8 +1,4 @@
-#pragma warning disable CS0108, CS0114
-
 namespace TapPresenza.Pages.OfflinePage;
-
-using TapPresenza;
 
 public partial class OfflinePage : ContentPage
 {
