@@ -4,7 +4,7 @@ using TapPresenza.Services;
 
 namespace TapPresenza
 {
-    public partial class App : Microsoft.Maui.Controls.Application
+    public partial class App : Application
     {
         private readonly AuthService _authService;
         private readonly FirmeApiService _firmeApiService;
@@ -20,10 +20,10 @@ namespace TapPresenza
             _versionCheckService = versionCheckService;
         }
 
-        protected override Microsoft.Maui.Controls.Window CreateWindow(Microsoft.Maui.IActivationState activationState)
+        protected override Window CreateWindow(IActivationState activationState)
         {
-            var navigationPage = new Microsoft.Maui.Controls.NavigationPage(new LoadingPage());
-            return new Microsoft.Maui.Controls.Window(navigationPage);
+            var navigationPage = new NavigationPage(new LoadingPage());
+            return new Window(navigationPage);
         }
 
         /// <summary>
@@ -42,13 +42,13 @@ namespace TapPresenza
         /// </summary>
         public async Task CheckAndRouteAsync()
         {
-            if (Microsoft.Maui.Networking.Connectivity.Current.NetworkAccess != Microsoft.Maui.Networking.NetworkAccess.Internet)
+            if (Connectivity.Current.NetworkAccess != NetworkAccess.Internet)
             {
                 ReplaceRoot(new TapPresenza.Pages.OfflinePage.OfflinePage());
                 return;
             }
 
-            var currentVersion = Microsoft.Maui.ApplicationModel.AppInfo.Current.VersionString;
+            var currentVersion = AppInfo.Current.VersionString;
             // Any failure in the version check, including network errors, shows the error page
             // instead of letting the user in unchecked.
             try
@@ -105,12 +105,12 @@ namespace TapPresenza
         /// cannot return to the loading page. Does nothing if the first window is not a
         /// NavigationPage.
         /// </summary>
-        private void ReplaceRoot(Microsoft.Maui.Controls.Page destination)
+        private void ReplaceRoot(Page destination)
         {
             // Runs on the main thread because callers may resume on a worker thread after awaits.
-            Microsoft.Maui.ApplicationModel.MainThread.BeginInvokeOnMainThread(() =>
+            MainThread.BeginInvokeOnMainThread(() =>
             {
-                if (Windows.Count > 0 && Windows[0].Page is Microsoft.Maui.Controls.NavigationPage navPage)
+                if (Windows.Count > 0 && Windows[0].Page is NavigationPage navPage)
                 {
                     navPage.Navigation.InsertPageBefore(destination, navPage.CurrentPage);
                     _ = navPage.Navigation.PopToRootAsync(false);
