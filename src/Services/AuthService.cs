@@ -285,7 +285,7 @@ public class AuthService
         if (response.IsSuccessStatusCode)
         {
             if (typeof(TResponse) == typeof(object))
-                return (TResponse)(object)new object();
+                return (TResponse)new object();
 
             var result = await response.Content.ReadFromJsonAsync<TResponse>(ApiJson.Options);
             if (result is null)
